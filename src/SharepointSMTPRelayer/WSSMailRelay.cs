@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Net;
 using LumiSoft.Net;
-using LumiSoft.Net.IMAP.Server;
 using System.Net.Mail;
 using System.Net.Security;
 using LumiSoft.Net.SMTP.Server;
@@ -25,7 +24,7 @@ namespace SharepointSMTPRelayer
            smtpServer.AuthUser += new AuthUserEventHandler(smtpServer_AuthUser);
            smtpServer.SessionLog += new LogEventHandler(smtpServer_SessionLog);
            smtpServer.ValidateMailFrom += new ValidateMailFromHandler(smtpServer_ValidateMailFrom);
-           smtpServer.SysError += new ErrorEventHandler(smtpServer_SysError);
+           smtpServer.SysError += new LumiSoft.Net.ErrorEventHandler(smtpServer_SysError);
            smtpServer.StoreMessage += new NewMailEventHandler(smtpServer_StoreMessage);
            smtpServer.ValidateMailTo += new ValidateMailToHandler(smtpServer_ValidateMailTo);
            smtpServer.ValidateMailboxSize += new ValidateMailboxSize(smtpServer_ValidateMailboxSize);
