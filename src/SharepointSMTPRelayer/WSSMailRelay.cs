@@ -7,6 +7,7 @@ using System.Net.Security;
 using LumiSoft.Net.SMTP.Server;
 using System.IO;
 using System.Configuration;
+using System.Text.RegularExpressions;
 
 namespace SharepointSMTPRelayer
 {
@@ -69,7 +70,7 @@ namespace SharepointSMTPRelayer
                 m.To.Add(mailto);
             }
             m.Headers.Clear();
-            string[] lines = message.Split(new string[] { "\r\n" }, StringSplitOptions.None);
+            string[] lines = Regex.Replace(message, "(?<!\n)\r\n(?=[ \t])", "").Split(new string[] { "\r\n" }, StringSplitOptions.None);
             string[] pair;
             foreach(string header in lines)
             {

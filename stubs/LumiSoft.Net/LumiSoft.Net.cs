@@ -1,5 +1,4 @@
-// Stand-in for LumiSoft.Net, which no registry serves: only the members WSSMailRelay.cs uses,
-// written from its calls. SMTP itself is handed on to the SmtpServer package.
+// Stand-in for LumiSoft.Net (no registry serves it): the members WSSMailRelay.cs calls, on the SmtpServer package.
 using System;
 using System.Buffers;
 using System.IO;
@@ -43,7 +42,7 @@ namespace LumiSoft.Net.SMTP.Server
         public int CommandIdleTimeOut, SessionIdleTimeOut, MaxBadCommands, MaxMessageSize, MaxRecipients;
         public bool LogCommands;
 
-#pragma warning disable CS0067 // no AUTH, no command log: declared only
+#pragma warning disable CS0067 // no AUTH, no command log
         public event AuthUserEventHandler AuthUser;
         public event LogEventHandler SessionLog;
 #pragma warning restore CS0067
@@ -60,7 +59,7 @@ namespace LumiSoft.Net.SMTP.Server
             {
                 if (!value) return;
                 ISmtpServerOptions options = new SmtpServerOptionsBuilder()
-                    .Endpoint(b => b.Endpoint(new IPEndPoint(IPAddress.Any, 25)).SessionTimeout(TimeSpan.FromMilliseconds(SessionIdleTimeOut)))
+                    .Endpoint(b => b.Port(25).SessionTimeout(TimeSpan.FromMilliseconds(SessionIdleTimeOut)))
                     .CommandWaitTimeout(TimeSpan.FromMilliseconds(CommandIdleTimeOut))
                     .MaxMessageSize(MaxMessageSize, MaxMessageSizeHandling.Strict)
                     .MaxRetryCount(MaxBadCommands)

@@ -19,7 +19,7 @@ public class SMTPRelayerTests
     public void RelaysWithConfiguredFrom()
     {
         using SimpleSmtpServer relayServer = Configuration.Configure().WithPort(25).WithAddress(IPAddress.IPv6Loopback).Build();
-        MailMessage message = new("wss@sp.local", "a@example.org", "Task assigned", "<p>Hi</p>") { IsBodyHtml = true };
+        MailMessage message = new("wss@sp.local", "a@example.org", "Task assigned to you: Quarterly budget review for the finance division", "<p>Hi</p>") { IsBodyHtml = true };
         message.To.Add("b@example.org");
         message.ReplyToList.Add("boss@example.org");
         message.Headers.Add("X-Custom", "yes");
@@ -28,7 +28,7 @@ public class SMTPRelayerTests
         SmtpMessage relayed = relayServer.ReceivedEmail.Single();
         Assert.Equal("\"SharePoint\" <sharepoint@example.com>", relayed.Headers["From"]);
         Assert.Equal("boss@example.org", relayed.Headers["Reply-To"]);
-        Assert.Equal("Task assigned", relayed.Subject.Trim());
+        Assert.Equal(message.Subject, relayed.Subject.Trim());
         Assert.Contains("Content-Type: text/html", relayed.Data);
         Assert.Equal("yes", relayed.Headers["X-Custom"]);
         Assert.Equal(new[] { "a@example.org", "b@example.org" }, relayed.ToAddresses.Select(to => to.Address));
