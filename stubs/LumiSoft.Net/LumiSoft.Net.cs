@@ -82,7 +82,7 @@ namespace LumiSoft.Net.SMTP.Server
         {
             ValidateSender_EventArgs sender = new();
             ValidateMailFrom?.Invoke(this, sender);
-            context.Properties[nameof(MaxRecipients)] = 0;
+            context.Properties["RecipientCount"] = 0;
             return Task.FromResult((bool)context.Properties[nameof(ValidateIPAddress)] && sender.Validated);
         }
 
@@ -92,9 +92,9 @@ namespace LumiSoft.Net.SMTP.Server
             ValidateMailTo?.Invoke(this, recipient);
             ValidateMailboxSize_EventArgs size = new();
             ValidateMailboxSize?.Invoke(this, size);
-            int count = (int)context.Properties[nameof(MaxRecipients)];
+            int count = (int)context.Properties["RecipientCount"];
             bool accepted = recipient.Validated && size.IsValid && count < MaxRecipients;
-            if (accepted) context.Properties[nameof(MaxRecipients)] = count + 1;
+            if (accepted) context.Properties["RecipientCount"] = count + 1;
             return Task.FromResult(accepted);
         }
 
